@@ -152,6 +152,8 @@ public static class Installer
         if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(InstalledExe), StringComparison.OrdinalIgnoreCase))
         {
             Directory.CreateDirectory(InstallDir);
+            // A copy still running (the logon indicator) can be moved aside, not overwritten.
+            if (File.Exists(InstalledExe)) File.Move(InstalledExe, Path.Combine(InstallDir, $"BraraNo.old{DateTime.Now.Ticks}.exe"));
             File.Copy(self, InstalledExe, true);
         }
         // An existing service is reconfigured rather than recreated, since create fails when the
@@ -251,7 +253,9 @@ public static class Installer
         try
         {
             var res = http.GetAsync("api/tool/v1/sepidar/agent/ping").Result;
-            var body = res.Content.ReadFromJsonAsync<JsonObject>().Result;
+            JsonObject? body = null;
+            // An empty or non-JSON body is tolerated; the status code then drives the detail.
+            try { body = res.Content.ReadFromJsonAsync<JsonObject>().Result; } catch { }
             if (res.IsSuccessStatusCode)
                 Step("ارتباط با syronor", true, body?["accountName"] is null ? "متصل" : $"متصل به حساب «{body["accountName"]}»");
             else if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -274,7 +278,7 @@ public static class Installer
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo("sc.exe", $"query {ServiceName}")
+            using var p = Process.Start(new ProcessStartInfo("sc.exe", $"query {ServiceName}")
             { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })!;
             var o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -296,7 +300,7 @@ public static class Installer
     private static void Sc(string args, bool ignore = false)
     {
         // sc.exe از خودِ ویندوز می‌آید — نیازی به PowerShell نیست؛ سریع و بدون پنجره.
-        var p = Process.Start(new ProcessStartInfo("sc.exe", args)
+        using var p = Process.Start(new ProcessStartInfo("sc.exe", args)
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true })!;
         var o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p.WaitForExit();

@@ -11,11 +11,11 @@ public static class Jalali
         // Both dash and slash are accepted as separators; exactly three parts are required.
         var p = s.Trim().Replace('-', '/').Split('/');
         if (p.Length != 3) throw new AgentError("تاریخ نامعتبر: " + s);
-        var y = int.Parse(Digits(p[0]));
-        var m = int.Parse(Digits(p[1]));
-        var d = int.Parse(Digits(p[2]));
         try
         {
+            var y = int.Parse(Digits(p[0]));
+            var m = int.Parse(Digits(p[1]));
+            var d = int.Parse(Digits(p[2]));
             // Years below 1700 are read as Persian, others as Gregorian; for example 1402/01/01
             // gives 21 March 2023.
             return y < 1700 ? Pc.ToDateTime(y, m, d, 0, 0, 0, 0) : new DateTime(y, m, d);

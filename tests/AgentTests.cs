@@ -37,6 +37,11 @@ public class AgentTests : IDisposable
         Assert.Equal(0, code);
         Assert.All(result["steps"]!.AsArray(), s => Assert.True((bool)s!["ok"]!, (string?)s["detail"]));
 
+        // Setup again while another copy of the installed program runs, as the logon indicator does.
+        var other = System.Diagnostics.Process.Start(Path.Combine(Installed, "BraraNo.exe"), "--service");
+        try { Assert.Equal(0, Hosts.Setup("code-06").Code); }
+        finally { other.Kill(); }
+
         // A code that has paired once is refused by the site, and its message is shown.
         (code, result) = Hosts.Setup("CODE01");
         Assert.Equal(1, code);

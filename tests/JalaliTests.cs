@@ -14,6 +14,7 @@ public class JalaliTests
     [Theory]
     [InlineData("1402/01")]
     [InlineData("1402/12/30")]
+    [InlineData("1402/ab/01")]
     public void ParseRejectsBadDates(string s) => Assert.Throws<AgentError>(() => Jalali.Parse(s));
 
     [Fact]
