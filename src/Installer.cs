@@ -112,8 +112,7 @@ public static class Installer
 
         // Pairing uses a config carrying only the site URL, so any token left from an earlier
         // pairing is not sent with the code.
-        var probeCfg = new AgentConfig { SiteUrl = cfg.SiteUrl };
-        using (var http = Worker.Http(probeCfg))
+        using (var http = Worker.Http(new AgentConfig { SiteUrl = cfg.SiteUrl }))
         {
             HttpResponseMessage res;
             try
